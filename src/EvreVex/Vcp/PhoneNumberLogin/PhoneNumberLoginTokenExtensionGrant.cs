@@ -115,7 +115,7 @@ namespace EvreVex.Vcp.PhoneNumberLogin
             {
                 Identity = OpenIddictSecurityLogIdentityConsts.OpenIddict,
                 Action = OpenIddictSecurityLogActionConsts.LoginSucceeded,
-                UserName = context.Request.Username,
+                UserName = user.UserName,
                 ClientId = context.Request.ClientId
             });
 
