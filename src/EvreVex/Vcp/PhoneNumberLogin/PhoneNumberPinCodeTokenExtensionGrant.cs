@@ -71,6 +71,7 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
         var newPinCode = context.Request.GetParameter("new_pin_code")?.ToString();
         var verifyOtp = !otpRefId.IsNullOrWhiteSpace() && !otpCode.IsNullOrWhiteSpace();
         var changePinCode = !changePinCodeToken.IsNullOrWhiteSpace() && !newPinCode.IsNullOrWhiteSpace();
+        var hmacRequired = !verifyOtp && !changePinCode && configuration.GetValue("PinCode:HmacRequired", false);
 
         if (currentAuditLogScope != null)
         {
@@ -100,9 +101,7 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
             }), OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
         }
 
-        if (!verifyOtp && !changePinCode &&
-            configuration.GetValue("PinCode:HmacRequired", false) &&
-            pinHmac.IsNullOrWhiteSpace())
+        if (hmacRequired && pinHmac.IsNullOrWhiteSpace())
         {
             logger.LogInformation("Invalid grant type: pin_hmac not found");
             return Forbid("parameter pin_hmac not found", new AuthenticationProperties(new Dictionary<string, string>()
@@ -199,7 +198,7 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
         // PIN
         var pincodeValid = false;
         var pinCodeStore = GetRequiredService<IdentityUserPinCodeStore>(context);
-        if (code.IsNullOrWhiteSpace())
+        if (code.IsNullOrWhiteSpace() || hmacRequired)
         {
             // 密文校验
             pincodeValid = await CheckHmacAsync(context,
