@@ -14,13 +14,14 @@ namespace EvreVex.Vcp.Security.AppSecrets
 
             if (!Apps.TryGetValue(appId, out secret) && UseDefault)
             {
-                secret = "YOUR_DEFAULT_APP_SECRET";
+                secret = DefaultSecret;
             }
 
             return secret != null;
         }
 
         public bool UseDefault { get; set; }
+        public string DefaultSecret { get; set; }
         public Dictionary<string, string> Apps { get; set; } = new Dictionary<string, string>();
     }
 }
