@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 using Ixtetor.Vcp.DependencyInjection;
@@ -8,6 +12,9 @@ namespace EvreVex.Vcp.Security.Hmac
 {
     public class HmacValidator : IHmacValidator, ITransientDependency
     {
+        // Signatures already accepted, each kept until its timestamp leaves the allowed drift.
+        private static readonly ConcurrentDictionary<string, DateTimeOffset> UsedSignatures = new();
+
         protected HmacOptions Options { get; }
         protected IAppSecretResolver AppSecretResolver { get; }
 
@@ -47,9 +54,17 @@ namespace EvreVex.Vcp.Security.Hmac
             foreach (var item in paths)
             {
                 var signature = SignatureHelper.Generate(header.Timestamp, bodyRaw, method, item, queryString);
-                if (SignatureHelper.Calculate(userSecret, signature).Equals(header.Signature))
+                if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(SignatureHelper.Calculate(userSecret, signature)),
+                        Encoding.UTF8.GetBytes(header.Signature)))
                 {
-                    return HmacValidationResult.Succeed();
+                    foreach (var expired in UsedSignatures.Where(x => x.Value < DateTimeOffset.UtcNow))
+                    {
+                        UsedSignatures.TryRemove(expired);
+                    }
+
+                    return UsedSignatures.TryAdd(header.Signature, dt.Add(Options.AllowedDateDrift))
+                        ? HmacValidationResult.Succeed()
+                        : HmacValidationResult.Failed("Signature already used");
                 }
             }
 
