@@ -74,12 +74,25 @@ namespace EvreVex.Vcp.PhoneNumberLogin
             var user =
                 await uniquePhoneNumberIdentityUserRepository.GetByConfirmedPhoneNumberAsync(phoneNumber, true);
 
+            var notAllowed = !await signInManager.CanSignInAsync(user);
+            if (notAllowed || await identityUserManager.IsLockedOutAsync(user))
+            {
+                return new ForbidResult(
+                    authenticationSchemes: new[] { OpenIddictServerAspNetCoreDefaults.AuthenticationScheme },
+                    properties: new AuthenticationProperties(new Dictionary<string, string>
+                    {
+                        [".error"] = OpenIddictConstants.Errors.InvalidGrant,
+                        [".error_description"] = localizer[notAllowed ? "EvreVex.Vcp.PhoneNumberLogin:6015" : "EvreVex.Vcp.PhoneNumberLogin:6016"]
+                    }));
+            }
+
             if (string.IsNullOrWhiteSpace(password))
             {
                 if (!await identityUserManager.VerifyUserTokenAsync(user, TokenOptions.DefaultPhoneProvider,
                     "LoginByPhoneNumber",
                     code))
                 {
+                    await identityUserManager.AccessFailedAsync(user);
                     return new ForbidResult(
                         authenticationSchemes: new[] { OpenIddictServerAspNetCoreDefaults.AuthenticationScheme },
                         properties: new AuthenticationProperties(new Dictionary<string, string>
@@ -93,6 +106,7 @@ namespace EvreVex.Vcp.PhoneNumberLogin
             {
                 if (!await identityUserManager.CheckPasswordAsync(user, password))
                 {
+                    await identityUserManager.AccessFailedAsync(user);
                     return new ForbidResult(
                         authenticationSchemes: new[] { OpenIddictServerAspNetCoreDefaults.AuthenticationScheme },
                         properties: new AuthenticationProperties(new Dictionary<string, string>
@@ -103,6 +117,7 @@ namespace EvreVex.Vcp.PhoneNumberLogin
                 }
             }
 
+            await identityUserManager.ResetAccessFailedCountAsync(user);
 
             var principal = await signInManager.CreateUserPrincipalAsync(user);
 
