@@ -26,12 +26,12 @@ namespace EvreVex.Vcp.Security.Hmac
             }
 
             var split = headerContent.Split(':');
-            if (split.Length != 4)
+            if (split.Length != 4 || !long.TryParse(split[2], out var timestamp))
             {
                 return null;
             }
 
-            return new HmacParameters {AppId = split[0], Signature = split[1], Timestamp = long.Parse(split[2]), Nonce = split[3]};
+            return new HmacParameters {AppId = split[0], Signature = split[1], Timestamp = timestamp, Nonce = split[3]};
         }
 
         public static HmacParameters Parse(IDictionary<string, string> authVal)
