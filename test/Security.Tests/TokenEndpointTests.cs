@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using EvreVex.Vcp.Security.AppSecrets;
 using EvreVex.Vcp.Security.Hmac;
 using Ixtetor.Vcp.Identity;
 using Microsoft.AspNetCore.Identity;
@@ -34,19 +35,18 @@ public class TokenEndpointTests(AuthServerFixture server) : IClassFixture<AuthSe
     private Task<JsonElement> PhoneNumberLoginAsync(params string[] parameters) =>
         server.PostAsync(["grant_type", "PhoneNumberLogin_credentials", "phone_number", "+15550000001", .. parameters]);
 
+    private async Task<string> PhoneCodeAsync(string userName)
+    {
+        await using var scope = server.Services.CreateAsyncScope();
+        var userManager = scope.ServiceProvider.GetRequiredService<IdentityUserManager>();
+        return await userManager.GenerateUserTokenAsync(await userManager.FindByNameAsync(userName), TokenOptions.DefaultPhoneProvider, "LoginByPhoneNumber");
+    }
+
     [Fact]
     public async Task Phone_number_login_by_password_and_by_phone_code()
     {
         Token(await PhoneNumberLoginAsync("password", "Alice-Passw0rd"));
-
-        string code;
-        await using (var scope = server.Services.CreateAsyncScope())
-        {
-            var userManager = scope.ServiceProvider.GetRequiredService<IdentityUserManager>();
-            code = await userManager.GenerateUserTokenAsync(await userManager.FindByNameAsync("alice"), TokenOptions.DefaultPhoneProvider, "LoginByPhoneNumber");
-        }
-
-        Assert.Equal("alice", Token(await PhoneNumberLoginAsync("code", code)).GetClaim("name").Value);
+        Assert.Equal("alice", Token(await PhoneNumberLoginAsync("code", await PhoneCodeAsync("alice"))).GetClaim("name").Value);
     }
 
     [Fact]
@@ -55,6 +55,17 @@ public class TokenEndpointTests(AuthServerFixture server) : IClassFixture<AuthSe
         server.AssertError(await PhoneNumberLoginAsync("code", "not-a-code"), "invalid_grant", "6010", false);
         server.AssertError(await PhoneNumberLoginAsync("password", "wrong"), "invalid_grant", "6012", false);
         server.AssertError(await PhoneNumberLoginAsync(), "invalid_request", "6011", false);
+
+        // Wrong codes count for the user: at the setting's most (3), a right code is refused too.
+        var phoneNumber = await server.CreateUserAsync();
+        for (var i = 0; i < 3; i++)
+        {
+            server.AssertError(await server.PostAsync("grant_type", "PhoneNumberLogin_credentials", "phone_number", phoneNumber, "code", "not-a-code"),
+                "invalid_grant", "6010", false);
+        }
+
+        server.AssertError(await server.PostAsync("grant_type", "PhoneNumberLogin_credentials", "phone_number", phoneNumber,
+            "code", await PhoneCodeAsync("u" + phoneNumber[1..])), "invalid_grant", "6016", false);
     }
 
     [Fact]
@@ -79,7 +90,9 @@ public class TokenEndpointTests(AuthServerFixture server) : IClassFixture<AuthSe
         Token(await server.ActivateAsync(phoneNumber, "device-h"));
         var content = "mobile-app" + "mobile-app-secret" + phoneNumber + PinCode;
 
-        Token(await server.PinAsync(phoneNumber, "device-h", "pin_hmac", Sign("mobile-app-hmac-secret", content)));
+        var signed = Sign("mobile-app-hmac-secret", content);
+        Token(await server.PinAsync(phoneNumber, "device-h", "pin_hmac", signed));
+        server.AssertError(await server.PinAsync(phoneNumber, "device-h", "pin_hmac", signed), "invalid_grant", "6013");
         server.AssertError(await server.PinAsync(phoneNumber, "device-h", "pin_hmac", Sign("another-secret", content)), "invalid_grant", "6013");
     }
 
@@ -126,6 +139,7 @@ public class TokenEndpointTests(AuthServerFixture server) : IClassFixture<AuthSe
         Assert.Equal("Invalid id", (await ValidateAsync("unknown-app" + Sign(secret, "body")[10..])).Error);
         Assert.Equal("Invalid signature", (await ValidateAsync(Sign(secret, "other body"))).Error);
         Assert.True((await ValidateAsync("mobile-app:signature")).IsNull());
+        Assert.False(new AppSecretOptions { UseDefault = true }.TryGetValue("unknown-app", out _));
     }
 
     [Fact]
@@ -145,7 +159,9 @@ public class TokenEndpointTests(AuthServerFixture server) : IClassFixture<AuthSe
         configuration["PinCode:HmacRequired"] = "true";
         try
         {
-            server.AssertError(await server.PinAsync(await server.CreateUserAsync(), "device-r", "pin_code", PinCode), "invalid_request", "6011");
+            var phoneNumber = await server.CreateUserAsync();
+            server.AssertError(await server.PinAsync(phoneNumber, "device-r", "pin_code", PinCode), "invalid_request", "6011");
+            server.AssertError(await server.PinAsync(phoneNumber, "device-r", "pin_code", PinCode, "pin_hmac", "any"), "invalid_grant", "6013");
         }
         finally
         {
