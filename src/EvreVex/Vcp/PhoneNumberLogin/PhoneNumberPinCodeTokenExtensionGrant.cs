@@ -6,13 +6,11 @@ using Ixtetor.Vcp.IdentityDevice.DeviceClientInfo;
 using Ixtetor.Vcp.IdentityDevice.Devices;
 using Ixtetor.Vcp.OpenIddict.ExtensionGrantTypes;
 using EvreVex.Vcp.PhoneNumberLogin.Identity;
-using EvreVex.Vcp.PhoneNumberLogin.Localization;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Ixtetor.Vcp.Auditing;
@@ -49,8 +47,6 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
         logger = GetRequiredService<ILogger<PhoneNumberPinCodeTokenExtensionGrant>>(context);
 
         var identityOptions = GetRequiredService<IOptions<IdentityOptions>>(context);
-
-        var localization = GetRequiredService<IStringLocalizer<PhoneNumberLoginResource>>(context);
 
         auditingManager = GetRequiredService<IAuditingManager>(context);
 
@@ -284,8 +280,7 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
 
             if (deviceGrantResult.Failure == DeviceGrantFailure.Unauthorized)
             {
-                var registerActivationDeviceResult = await TryRegisterActivationDeviceAsync(context, identityUser, deviceInfo);
-                var (registerSuccess, deviceActivation, registerError) = registerActivationDeviceResult;
+                var (registerSuccess, deviceActivation, registerError) = await TryRegisterActivationDeviceAsync(context, identityUser, deviceInfo);
                 if (registerSuccess)
                 {
                     logger.LogInformation("RegisterActivationDevice:Success: for username: {username}, reason: device {@device}, activation: {@activation}",
@@ -323,8 +318,6 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
         if (identityUser.ShouldChangePasswordOnNextLogin ||
             await userManager.ShouldPeriodicallyChangePasswordAsync(identityUser))
         {
-            var userId = context.Request.GetParameter("userId")?.ToString();
-
             var currentPinCode = code ?? context.Request.GetParameter("CurrentPinCode")?.ToString();
             if (!changePinCodeToken.IsNullOrWhiteSpace() &&
                 !currentPinCode.IsNullOrWhiteSpace() &&
@@ -528,9 +521,9 @@ public class PhoneNumberPinCodeTokenExtensionGrant : ITokenExtensionGrant, ITran
             logger.LogException(disabledEx);
             return (false, null, "EvreVex.Vcp.PhoneNumberLogin:6052");
         }
-        catch (DeviceActivationAlreadyInProcessingException inProccessEx)
+        catch (DeviceActivationAlreadyInProcessingException inProcessEx)
         {
-            logger.LogException(inProccessEx);
+            logger.LogException(inProcessEx);
             return (false, null, "EvreVex.Vcp.PhoneNumberLogin:6051");
         }
         catch (BusinessException bizEx)
