@@ -13,7 +13,7 @@ namespace Ixtetor.Vcp.Auditing
         {
             if (auditLogScope != null && action != null)
             {
-                action?.Invoke(auditLogScope.Log);
+                action(auditLogScope.Log);
             }
         }
     }
