@@ -12,22 +12,22 @@ namespace EvreVex.Vcp.Security
             return $"{requestTimestamp}\n{bodyRaw}\n{method}\n{path}\n{query?.TrimStart('?')}".ToLower();
         }
 
-        public static string Calculate(byte[] secret, string signature)
+        public static string Calculate(byte[] secret, string message)
         {
             if (secret == null)
             {
                 throw new ArgumentNullException(nameof(secret));
             }
 
-            if (signature == null)
+            if (message == null)
             {
-                throw new ArgumentNullException(nameof(signature));
+                throw new ArgumentNullException(nameof(message));
             }
 
             using (var hmac = new HMACSHA256())
             {
                 hmac.Key = secret;
-                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signature)));
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(message)));
             }
         }
     }

@@ -53,8 +53,8 @@ namespace EvreVex.Vcp.Security.Hmac
             };
             foreach (var item in paths)
             {
-                var signature = SignatureHelper.Generate(header.Timestamp, bodyRaw, method, item, queryString);
-                if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(SignatureHelper.Calculate(userSecret, signature)),
+                var message = SignatureHelper.Generate(header.Timestamp, bodyRaw, method, item, queryString);
+                if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(SignatureHelper.Calculate(userSecret, message)),
                         Encoding.UTF8.GetBytes(header.Signature)))
                 {
                     foreach (var expired in UsedSignatures.Where(x => x.Value < DateTimeOffset.UtcNow))
